@@ -137,9 +137,9 @@ namespace UpdateCopier
                 foreach (string fileName in files)
                 {
 
-                    // A file at "<tempPath>\sub\a.dll" becomes "sub\a.dll", which must match the
-                    // Name attribute exactly, case included.
-                    string relativePath = fileName.Replace(tempPath + "\\", ""); //相对路径
+                    // A file at "<tempPath>\sub\a.dll" becomes "sub\a.dll" ("sub/a.dll" under Mono, which
+                    // joins with "/"), which must match the Name attribute exactly, case included.
+                    string relativePath = fileName.Replace(tempPath + Path.DirectorySeparatorChar, ""); //相对路径
                     // First throws when the list has no File entry named after this file. That
                     // ends the whole copy through the catch below, so files after it are not
                     // copied.

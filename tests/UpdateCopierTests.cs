@@ -63,6 +63,32 @@ namespace UpdateCopier.Tests
             return false;
         }
 
+        // Writes Update/1.0 with each file (its content is its name) and a list naming them all.
+        void Package(string entryPoint, params (string Name, string RelativePath)[] files)
+        {
+            string entries = "<File Name=\"UpdateList.xml\" />";
+            foreach (var file in files)
+            {
+                Write("Update/1.0/" + file.Name, file.Name);
+                entries += "<File Name=\"" + file.Name + "\"" + (file.RelativePath == null ? "" : " RelativePath=\"" + file.RelativePath + "\"") + " />";
+            }
+            Write("Update/1.0/UpdateList.xml", "<Update><Application><EntryPoint>" + entryPoint + "</EntryPoint></Application><Files>" + entries + "</Files></Update>");
+        }
+
+        // A script that leaves <path>.ran when it runs.
+        void Script(string path)
+        {
+            File.WriteAllText(path, "#!/bin/sh\ntouch '" + path + ".ran'\n");
+            File.SetUnixFileMode(path, (UnixFileMode)0b111_101_101);
+        }
+
+        static bool Appears(string path)
+        {
+            for (int i = 0; i < 50 && !File.Exists(path); i++)
+                Thread.Sleep(100);
+            return File.Exists(path);
+        }
+
         string Tree() => string.Join("\n", Directory.GetFiles(root, "*", SearchOption.AllDirectories)
             .OrderBy(f => f, StringComparer.Ordinal).Select(f => f + "=" + File.ReadAllText(f)));
 
@@ -77,6 +103,43 @@ namespace UpdateCopier.Tests
 
             Assert.True(DialogShown());
             Assert.Equal(before, Tree());
+        }
+
+        [Fact]
+        public void UpdateCopiesListedFilesDeletesPackageAndStartsMain()
+        {
+            Write("a.dll", "old");
+            Script(Path.Combine(app, "Main.sh"));
+            Package("Main.sh", ("a.dll", null), ("sub/b.dll", "\\lib\\b.dll"), ("sub/c.dll", null), ("x.dll", "\\..\\x.dll"));
+
+            Run("1.0");
+
+            Assert.True(updater.WaitForExit(30000));
+            Assert.Equal("a.dll", File.ReadAllText(Path.Combine(app, "a.dll")));
+            Assert.True(File.Exists(Path.Combine(app, "lib/b.dll")));
+            Assert.True(File.Exists(Path.Combine(app, "sub/c.dll")));
+            Assert.True(File.Exists(Path.Combine(app, "UpdateList.xml")));
+            Assert.False(File.Exists(Path.Combine(root, "x.dll")));
+            Assert.False(Directory.Exists(Path.Combine(app, "Update/1.0")));
+            Assert.True(Appears(Path.Combine(app, "Main.sh.ran")));
+        }
+
+        [Fact]
+        public void TargetFolderIsUsedOnlyWhenItExists()
+        {
+            string target = Path.Combine(root, "target");
+            Directory.CreateDirectory(target);
+            Script(Path.Combine(app, "Main.sh"));
+            Package("Main.sh", ("a.dll", null));
+            Run("1.0", target);
+            Assert.True(updater.WaitForExit(30000));
+            Assert.True(File.Exists(Path.Combine(target, "a.dll")));
+            Assert.False(File.Exists(Path.Combine(app, "a.dll")));
+
+            Package("Main.sh", ("a.dll", null));
+            Run("1.0", Path.Combine(root, "missing"));
+            Assert.True(updater.WaitForExit(30000));
+            Assert.True(File.Exists(Path.Combine(app, "a.dll")));
         }
     }
 }
