@@ -106,7 +106,7 @@ namespace UpdateCopier
                         {  //释放线程
                             for (int i = 0; i < process.Threads.Count; i++)
                             {
-                                process.Threads[i].Dispose();
+                                process.Threads[i]?.Dispose();
                             }
                             process.Kill();
                         }

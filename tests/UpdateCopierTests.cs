@@ -141,5 +141,44 @@ namespace UpdateCopier.Tests
             Assert.True(updater.WaitForExit(30000));
             Assert.True(File.Exists(Path.Combine(app, "a.dll")));
         }
+
+        [Fact]
+        public void RunningMainIsStoppedBeforeTheCopy()
+        {
+            string mainPath = Path.Combine(app, "Main");
+            File.Copy("/bin/sleep", mainPath);
+            using Process main = Process.Start(mainPath, "60");
+            try
+            {
+                Script(Path.Combine(app, "Main.sh"));
+                Package("Main.sh", ("a.dll", null));
+
+                Run("1.0");
+
+                Assert.True(updater.WaitForExit(30000));
+                Assert.True(main.HasExited);
+                Assert.True(File.Exists(Path.Combine(app, "a.dll")));
+                Assert.True(Appears(Path.Combine(app, "Main.sh.ran")));
+            }
+            finally
+            {
+                if (!main.HasExited)
+                    main.Kill();
+            }
+        }
+
+        [Fact]
+        public void EntryPointOutsideTheFolderIsNotStarted()
+        {
+            string outside = Path.Combine(root, "x.sh");
+            Script(outside);
+            Package("..\\x.sh", ("a.dll", null));
+
+            Run("1.0");
+
+            Assert.True(DialogShown());
+            Assert.True(File.Exists(Path.Combine(app, "a.dll")));
+            Assert.False(File.Exists(outside + ".ran"));
+        }
     }
 }
