@@ -30,12 +30,11 @@ namespace UpdateCopier.Tests
             Directory.Delete(root, true);
         }
 
-        string Write(string path, string text)
+        void Write(string path, string text)
         {
             string full = Path.Combine(app, path);
             Directory.CreateDirectory(Path.GetDirectoryName(full));
             File.WriteAllText(full, text);
-            return full;
         }
 
         void Run(params string[] args)
@@ -76,7 +75,7 @@ namespace UpdateCopier.Tests
         }
 
         // A script that leaves <path>.ran when it runs.
-        void Script(string path)
+        static void Script(string path)
         {
             File.WriteAllText(path, "#!/bin/sh\ntouch '" + path + ".ran'\n");
             File.SetUnixFileMode(path, (UnixFileMode)0b111_101_101);
