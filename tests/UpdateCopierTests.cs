@@ -14,7 +14,7 @@ namespace UpdateCopier.Tests
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "updatecopier-" + Guid.NewGuid().ToString("N"));
         readonly string app;
-        Process updater;
+        Process updater, main;
 
         public UpdateCopierTests()
         {
@@ -25,8 +25,9 @@ namespace UpdateCopier.Tests
 
         public void Dispose()
         {
-            if (updater != null && !updater.HasExited)
-                updater.Kill();
+            foreach (Process process in new[] { updater, main })
+                if (process != null && !process.HasExited)
+                    process.Kill();
             Directory.Delete(root, true);
         }
 
@@ -47,20 +48,26 @@ namespace UpdateCopier.Tests
             updater = Process.Start(info);
         }
 
-        // True once a window captioned 提示 is on the display.
-        static bool DialogShown()
+        // Polls every 100 ms until done, for at most the given seconds.
+        static bool Within(int seconds, Func<bool> done)
         {
-            for (int i = 0; i < 60; i++)
+            for (int i = 0; i < seconds * 10; i++)
             {
-                var xwininfo = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { RedirectStandardOutput = true });
-                string windows = xwininfo.StandardOutput.ReadToEnd();
-                xwininfo.WaitForExit();
-                if (windows.Contains("\"提示\""))
+                if (done())
                     return true;
-                Thread.Sleep(500);
+                Thread.Sleep(100);
             }
-            return false;
+            return done();
         }
+
+        // True once a window captioned 提示 is on the display.
+        static bool DialogShown() => Within(30, () =>
+        {
+            var xwininfo = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { RedirectStandardOutput = true });
+            string windows = xwininfo.StandardOutput.ReadToEnd();
+            xwininfo.WaitForExit();
+            return windows.Contains("\"提示\"");
+        });
 
         // Writes Update/1.0 with each file (its content is its name) and a list naming them all.
         void Package(string entryPoint, params (string Name, string RelativePath)[] files)
@@ -81,12 +88,7 @@ namespace UpdateCopier.Tests
             File.SetUnixFileMode(path, (UnixFileMode)0b111_101_101);
         }
 
-        static bool Appears(string path)
-        {
-            for (int i = 0; i < 50 && !File.Exists(path); i++)
-                Thread.Sleep(100);
-            return File.Exists(path);
-        }
+        static bool Appears(string path) => Within(5, () => File.Exists(path));
 
         string Tree() => string.Join("\n", Directory.GetFiles(root, "*", SearchOption.AllDirectories)
             .OrderBy(f => f, StringComparer.Ordinal).Select(f => f + "=" + File.ReadAllText(f)));
@@ -146,24 +148,16 @@ namespace UpdateCopier.Tests
         {
             string mainPath = Path.Combine(app, "Main");
             File.Copy("/bin/sleep", mainPath);
-            using Process main = Process.Start(mainPath, "60");
-            try
-            {
-                Script(Path.Combine(app, "Main.sh"));
-                Package("Main.sh", ("a.dll", null));
+            main = Process.Start(mainPath, "60");
+            Script(Path.Combine(app, "Main.sh"));
+            Package("Main.sh", ("a.dll", null));
 
-                Run("1.0");
+            Run("1.0");
 
-                Assert.True(updater.WaitForExit(30000));
-                Assert.True(main.HasExited);
-                Assert.True(File.Exists(Path.Combine(app, "a.dll")));
-                Assert.True(Appears(Path.Combine(app, "Main.sh.ran")));
-            }
-            finally
-            {
-                if (!main.HasExited)
-                    main.Kill();
-            }
+            Assert.True(updater.WaitForExit(30000));
+            Assert.True(main.HasExited);
+            Assert.True(File.Exists(Path.Combine(app, "a.dll")));
+            Assert.True(Appears(Path.Combine(app, "Main.sh.ran")));
         }
 
         [Fact]
