@@ -140,10 +140,13 @@ namespace UpdateCopier
                     // A file at "<tempPath>\sub\a.dll" becomes "sub\a.dll" ("sub/a.dll" under Mono, which
                     // joins with "/"), which must match the Name attribute exactly, case included.
                     string relativePath = fileName.Replace(tempPath + Path.DirectorySeparatorChar, ""); //相对路径
-                    // First throws when the list has no File entry named after this file. That
-                    // ends the whole copy through the catch below, so files after it are not
-                    // copied.
-                    var targetNode = UpdatElement.Elements("Files").Elements("File").First(c => c.Attribute("Name").Value.Equals(relativePath));
+                    // A file that the list does not name, such as a list that leaves itself out,
+                    // is not copied.
+                    var targetNode = UpdatElement.Elements("Files").Elements("File").FirstOrDefault(c => c.Attribute("Name").Value.Equals(relativePath));
+                    if (targetNode == null)
+                    {
+                        continue;
+                    }
 
                     string rPath = (string)targetNode.Attribute("RelativePath"); //向下面的路径导出
 
@@ -178,17 +181,13 @@ namespace UpdateCopier
                 if (!string.IsNullOrEmpty(MainAppExe))
                 {
                     Directory.Delete(tempPath, true);
-                    StartupProgram(); //启动程序  
+                    StartupProgram(path); //启动程序  
                 }
 
             }
             catch (Exception ex)
             {
                 MessageBox.Show("替换文件失败！错误消息：" + ex.Message, "提示");
-            }
-            finally
-            {
-                Directory.Delete(tempPath, true);
             }
         }
 
@@ -209,14 +208,15 @@ namespace UpdateCopier
         /// <summary>
         /// 启动主程序
         /// </summary>
-        public static void StartupProgram()
+        /// <param name="path">覆盖的目录</param>
+        public static void StartupProgram(string path)
         {
             try
             {
-                string exePath = Application.StartupPath + "\\" + MainAppExe;
+                string exePath = path + "\\" + MainAppExe;
                 // Rejects an entry point such as "..\x.exe" that would start a program outside the
                 // install folder.
-                if (!IsInsideFolder(Application.StartupPath, exePath))
+                if (!IsInsideFolder(path, exePath))
                 {
                     throw new InvalidOperationException("启动程序路径无效：" + MainAppExe);
                 }

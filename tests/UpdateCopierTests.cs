@@ -27,7 +27,10 @@ namespace UpdateCopier.Tests
         {
             foreach (Process process in new[] { updater, main })
                 if (process != null && !process.HasExited)
+                {
                     process.Kill();
+                    process.WaitForExit();
+                }
             Directory.Delete(root, true);
         }
 
@@ -60,13 +63,24 @@ namespace UpdateCopier.Tests
             return done();
         }
 
-        // True once a window captioned 提示 is on the display.
-        static bool DialogShown() => Within(30, () =>
+        // The windows on the display, a line each.
+        static string[] Windows()
         {
             var xwininfo = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { RedirectStandardOutput = true });
             string windows = xwininfo.StandardOutput.ReadToEnd();
             xwininfo.WaitForExit();
-            return windows.Contains("\"提示\"");
+            return windows.Split('\n');
+        }
+
+        // True once a window captioned 提示 is on the display.
+        static bool DialogShown() => Within(30, () => Windows().Any(w => w.Contains("\"提示\"")));
+
+        // Presses Enter on the 提示 dialog (again, while it may not be mapped yet) until the updater ends.
+        bool DialogAnswered() => Within(10, () =>
+        {
+            foreach (string dialog in Windows().Where(w => w.Contains("\"提示\"")))
+                Process.Start("xdotool", "windowfocus " + dialog.Trim().Split(' ')[0] + " key Return").WaitForExit();
+            return updater.WaitForExit(500);
         });
 
         // Writes Update/1.0 with each file (its content is its name) and a list naming them all.
@@ -112,6 +126,7 @@ namespace UpdateCopier.Tests
             Write("a.dll", "old");
             Script(Path.Combine(app, "Main.sh"));
             Package("Main.sh", ("a.dll", null), ("sub/b.dll", "\\lib\\b.dll"), ("sub/c.dll", null), ("x.dll", "\\..\\x.dll"));
+            Write("Update/1.0/unlisted.dll", "unlisted");
 
             Run("1.0");
 
@@ -121,6 +136,7 @@ namespace UpdateCopier.Tests
             Assert.True(File.Exists(Path.Combine(app, "sub/c.dll")));
             Assert.True(File.Exists(Path.Combine(app, "UpdateList.xml")));
             Assert.False(File.Exists(Path.Combine(root, "x.dll")));
+            Assert.False(File.Exists(Path.Combine(app, "unlisted.dll")));
             Assert.False(Directory.Exists(Path.Combine(app, "Update/1.0")));
             Assert.True(Appears(Path.Combine(app, "Main.sh.ran")));
         }
@@ -131,16 +147,32 @@ namespace UpdateCopier.Tests
             string target = Path.Combine(root, "target");
             Directory.CreateDirectory(target);
             Script(Path.Combine(app, "Main.sh"));
+            Script(Path.Combine(target, "Main.sh"));
             Package("Main.sh", ("a.dll", null));
             Run("1.0", target);
             Assert.True(updater.WaitForExit(30000));
             Assert.True(File.Exists(Path.Combine(target, "a.dll")));
+            Assert.True(Appears(Path.Combine(target, "Main.sh.ran")));
             Assert.False(File.Exists(Path.Combine(app, "a.dll")));
 
             Package("Main.sh", ("a.dll", null));
             Run("1.0", Path.Combine(root, "missing"));
             Assert.True(updater.WaitForExit(30000));
             Assert.True(File.Exists(Path.Combine(app, "a.dll")));
+        }
+
+        [Fact]
+        public void FailedCopyKeepsThePackage()
+        {
+            Write("sub", "a file where the package has a folder");
+            Script(Path.Combine(app, "Main.sh"));
+            Package("Main.sh", ("sub/b.dll", null));
+
+            Run("1.0");
+
+            Assert.True(DialogShown());
+            Assert.True(DialogAnswered());
+            Assert.True(File.Exists(Path.Combine(app, "Update/1.0/sub/b.dll")));
         }
 
         [Fact]
