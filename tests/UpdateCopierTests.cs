@@ -63,22 +63,22 @@ namespace UpdateCopier.Tests
             return done();
         }
 
-        // The windows on the display, a line each.
-        static string[] Windows()
+        // The lines of the window tree that name a window captioned 提示.
+        static string[] Dialogs()
         {
             var xwininfo = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { RedirectStandardOutput = true });
             string windows = xwininfo.StandardOutput.ReadToEnd();
             xwininfo.WaitForExit();
-            return windows.Split('\n');
+            return windows.Split('\n').Where(w => w.Contains("\"提示\"")).ToArray();
         }
 
         // True once a window captioned 提示 is on the display.
-        static bool DialogShown() => Within(30, () => Windows().Any(w => w.Contains("\"提示\"")));
+        static bool DialogShown() => Within(30, () => Dialogs().Any());
 
         // Presses Enter on the 提示 dialog (again, while it may not be mapped yet) until the updater ends.
         bool DialogAnswered() => Within(10, () =>
         {
-            foreach (string dialog in Windows().Where(w => w.Contains("\"提示\"")))
+            foreach (string dialog in Dialogs())
                 Process.Start("xdotool", "windowfocus " + dialog.Trim().Split(' ')[0] + " key Return").WaitForExit();
             return updater.WaitForExit(500);
         });
@@ -165,7 +165,6 @@ namespace UpdateCopier.Tests
         public void FailedCopyKeepsThePackage()
         {
             Write("sub", "a file where the package has a folder");
-            Script(Path.Combine(app, "Main.sh"));
             Package("Main.sh", ("sub/b.dll", null));
 
             Run("1.0");
