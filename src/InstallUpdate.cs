@@ -11,7 +11,7 @@ namespace UpdateCopier
     public class InstallUpdate
     {
         public static string OverwritePath;
-        public static XElement UpdatElement = null;
+        public static XElement UpdateElement = null;
         public static string MainAppExe = "";
        /// <summary>
         /// 当前升级包版本
@@ -32,11 +32,11 @@ namespace UpdateCopier
 
 
 
-                UpdatElement = XElement.Load(CombineUrl(TempPath, "UpdateList.xml"));
-                if (null != UpdatElement)
+                UpdateElement = XElement.Load(CombineUrl(TempPath, "UpdateList.xml"));
+                if (null != UpdateElement)
                 {
                     // First throws if the list has no EntryPoint, and the outer catch reports it.
-                    MainAppExe = UpdatElement.Elements("Application").Elements("EntryPoint").First(c => true).Value; //启动程序
+                    MainAppExe = UpdateElement.Elements("Application").Elements("EntryPoint").First(c => true).Value; //启动程序
                     // The package folder is both the source of the files and the folder deleted
                     // afterwards.
                     ReplaceFile(TempPath, TempPath);
@@ -142,7 +142,7 @@ namespace UpdateCopier
                     string relativePath = fileName.Replace(tempPath + Path.DirectorySeparatorChar, ""); //相对路径
                     // A file that the list does not name, such as a list that leaves itself out,
                     // is not copied.
-                    var targetNode = UpdatElement.Elements("Files").Elements("File").FirstOrDefault(c => c.Attribute("Name").Value.Equals(relativePath));
+                    var targetNode = UpdateElement.Elements("Files").Elements("File").FirstOrDefault(c => c.Attribute("Name").Value.Equals(relativePath));
                     if (targetNode == null)
                     {
                         continue;
