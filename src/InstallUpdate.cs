@@ -36,7 +36,7 @@ namespace UpdateCopier
                 if (null != UpdateElement)
                 {
                     // First throws if the list has no EntryPoint, and the outer catch reports it.
-                    MainAppExe = UpdateElement.Elements("Application").Elements("EntryPoint").First(c => true).Value; //启动程序
+                    MainAppExe = UpdateElement.Elements("Application").Elements("EntryPoint").First().Value; //启动程序
                     // The package folder is both the source of the files and the folder deleted
                     // afterwards.
                     ReplaceFile(TempPath, TempPath);
@@ -66,7 +66,7 @@ namespace UpdateCopier
                 if (File.Exists(fileName))
                     File.Delete(fileName);
 
-                string[] files = Directory.GetFiles(tempPath, string.Format("*"), SearchOption.AllDirectories);
+                string[] files = Directory.GetFiles(tempPath, "*", SearchOption.AllDirectories);
 
 
                 ReplaceFile(fileName, files);
